@@ -1,0 +1,12 @@
+namespace CydeNix
+{
+	/// <summary>
+	/// This type has no members.
+	/// </summary>
+	public unsafe class SendToMailRecipient
+	{
+		public SendToMailRecipient()
+		{
+		}
+	}
+}
