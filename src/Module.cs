@@ -58,10 +58,12 @@ internal unsafe partial class Module
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	public static extern uint GetShellFileInfo(sbyte* path, uint fileAttributes, _SHFILEINFOA* fileInfo, uint fileInfoSize, uint flags);
 
+	[DllImport("msvcrt.dll", EntryPoint = "malloc")]
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	public static extern void* AllocateHeapMemory(uint size);
 
+	[DllImport("msvcrt.dll", EntryPoint = "free")]
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	public static extern void FreeHeapMemory(void* memory);
@@ -107,8 +109,12 @@ internal unsafe partial class Module
 	public static extern int GetLastError();
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-	public static extern int ReleaseObject(void* instance);
+	public static int ReleaseObject(void* instance)
+	{
+		// IUnknown::Release is the third entry of every COM vtable.
+		int returnValue = ((delegate* unmanaged[Stdcall]<void*, int>)(*(void***)instance)[2])(instance);
+		return returnValue;
+	}
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -127,6 +133,13 @@ internal unsafe partial class Module
 	public static extern int ValidateHeapBlock(void* block, uint size, void* context);
 
 	#endregion
+
+	public static readonly uint CharStringNpos = uint.MaxValue;
+	public static readonly uint DebugStringNpos = uint.MaxValue;
+
+	private static readonly System.Guid ShellFolderInterfaceId = new System.Guid("000214E6-0000-0000-C000-000000000046");
+	private static readonly System.Guid DataObjectInterfaceId = new System.Guid("0000010E-0000-0000-C000-000000000046");
+	private static readonly System.Guid DropTargetInterfaceId = new System.Guid("00000122-0000-0000-C000-000000000046");
 
 	public static void CopyByte(sbyte* destination, sbyte* source)
 	{
@@ -158,6 +171,13 @@ internal unsafe partial class Module
 		return target;
 	}
 
+	[System.Runtime.CompilerServices.SpecialName]
+	public static DebugCharString* Assign(DebugCharString* target, DebugCharString* source)
+	{
+		AssignSubstring(target, source, 0u, DebugStringNpos);
+		return target;
+	}
+
 	/// <summary>
 	/// _Timevec::operator=
 	/// </summary>
@@ -185,29 +205,98 @@ internal unsafe partial class Module
 	}
 
 	/// <summary>
+	/// locale::_Locimp::_Incref()
+	/// </summary>
+	public static void IncrementLocaleReference(int implementation)
+	{
+		// The reference count follows the vtable pointer, at offset 4 of the implementation.
+		++*(int*)((byte*)implementation + 4);
+	}
+
+	/// <summary>
 	/// CSendToMenu::CSendToMenu(SendToMenuItem)
 	/// </summary>
 	[System.Runtime.CompilerServices.SpecialName]
 	public static CydeNix.CSendToMenu* InitializeSendToMenu(CydeNix.CSendToMenu* menu, CydeNix.SendToMenuItem item)
 	{
-		// The shell allocator sits at offset 4; on failure it is zeroed so later frees see null
-		// rather than garbage.
-		if (GetShellMalloc((IMalloc**)((byte*)menu + 4)) < 0)
+		// The shell allocator sits in the second pointer slot; on failure it is zeroed so later
+		// frees see null rather than garbage.
+		if (GetShellMalloc((IMalloc**)((byte*)menu + sizeof(void*))) < 0)
 		{
-			*(int*)((byte*)menu + 4) = 0;
+			*(void**)((byte*)menu + sizeof(void*)) = null;
 		}
 
 		// The desktop folder pointer sits at offset 0; a failed call leaves it zero, so binding
 		// through it must check for null.
 		if (GetDesktopFolder((IShellFolder**)menu) < 0)
 		{
-			*(int*)menu = 0;
+			*(void**)menu = null;
 		}
 
 		// Loading runs only after both shell interfaces are set up, because enumerating targets
 		// needs the desktop folder and the allocator.
 		LoadCSendToMenu(menu, item);
 		return menu;
+	}
+
+	/// <summary>
+	/// CSendToMenu::Load(SendToMenuItem)
+	/// </summary>
+	public static void LoadCSendToMenu(CydeNix.CSendToMenu* menu, CydeNix.SendToMenuItem item)
+	{
+		_ITEMIDLIST* folderId = null;
+		IShellFolder* folder = null;
+		IEnumIDList* enumerator = null;
+		System.Guid folderInterfaceId = ShellFolderInterfaceId;
+
+		// 9 is CSIDL_SENDTO; without that folder the menu stays empty.
+		if (GetSpecialFolderLocation(null, 9, &folderId) < 0)
+		{
+			return;
+		}
+
+		if (BindToObject(menu, folderId, (_GUID*)&folderInterfaceId, (void**)&folder) >= 0)
+		{
+			void** folderTable = *(void***)folder;
+			delegate* unmanaged[Stdcall]<IShellFolder*, _ITEMIDLIST*, uint, _STRRET*, int> getDisplayNameOf = (delegate* unmanaged[Stdcall]<IShellFolder*, _ITEMIDLIST*, uint, _STRRET*, int>)folderTable[11];
+
+			// 0x60 lists folders and non-folders alike; S_FALSE (1) means there is nothing to list.
+			if (((delegate* unmanaged[Stdcall]<IShellFolder*, HWND__*, uint, IEnumIDList**, int>)folderTable[4])(folder, null, 0x60u, &enumerator) == 0)
+			{
+				delegate* unmanaged[Stdcall]<IEnumIDList*, uint, _ITEMIDLIST**, uint*, int> next = (delegate* unmanaged[Stdcall]<IEnumIDList*, uint, _ITEMIDLIST**, uint*, int>)(*(void***)enumerator)[3];
+				_ITEMIDLIST* childId = null;
+				uint fetched = 0u;
+				_STRRET strRet;
+				_SHFILEINFOA fileInfo;
+				// ReadDisplayName leaves the ANSI name in the STRRET union.
+				sbyte* name = (sbyte*)((byte*)&strRet + 4);
+
+				while (next(enumerator, 1u, &childId, &fetched) == 0)
+				{
+					// The parsing name (0x8000) is the full path, which gives the icon and the absolute
+					// ID list that a click hands on.
+					getDisplayNameOf(folder, childId, 0x8000u, &strRet);
+					ReadDisplayName(menu, &strRet, childId);
+					// 0x101 is SHGFI_ICON | SHGFI_SMALLICON.
+					GetShellFileInfo(name, 0u, &fileInfo, (uint)sizeof(_SHFILEINFOA), 0x101u);
+					System.Drawing.Bitmap bitmap = System.Drawing.Icon.FromHandle((System.IntPtr)fileInfo.hIcon).ToBitmap();
+					_ITEMIDLIST* itemId;
+					fixed (char* path = new string(name))
+					{
+						itemId = ParseItemId(menu, (ushort*)path);
+					}
+
+					// The normal name (0) is the entry's text.
+					getDisplayNameOf(folder, childId, 0u, &strRet);
+					ReadDisplayName(menu, &strRet, childId);
+					item.AddItem(new string(name), bitmap, itemId);
+					FreeObject(menu, (void*)childId);
+				}
+				ReleaseObject((void*)enumerator);
+			}
+			ReleaseObject((void*)folder);
+		}
+		FreeObject(menu, (void*)folderId);
 	}
 
 	public static void ReadDisplayName(CydeNix.CSendToMenu* menu, _STRRET* strRet, _ITEMIDLIST* itemIdList)
@@ -266,6 +355,47 @@ internal unsafe partial class Module
 	}
 
 	/// <summary>
+	/// CSendToMenu::FreeObject(void *): IMalloc::Free through the shell allocator
+	/// </summary>
+	public static void FreeObject(CydeNix.CSendToMenu* menu, void* memory)
+	{
+		IMalloc* shellMalloc = *(IMalloc**)((byte*)menu + sizeof(void*));
+		if (shellMalloc != null)
+		{
+			((delegate* unmanaged[Stdcall]<IMalloc*, void*, void>)(*(void***)shellMalloc)[5])(shellMalloc, memory);
+		}
+	}
+
+	/// <summary>
+	/// CSendToMenu::ParseItemId(const unsigned short *): the absolute ID list of a path, or null
+	/// </summary>
+	public static _ITEMIDLIST* ParseItemId(CydeNix.CSendToMenu* menu, ushort* path)
+	{
+		_ITEMIDLIST* returnValue = null;
+		IShellFolder* desktopFolder = *(IShellFolder**)menu;
+		if (desktopFolder != null && ((delegate* unmanaged[Stdcall]<IShellFolder*, HWND__*, void*, ushort*, uint*, _ITEMIDLIST**, uint*, int>)(*(void***)desktopFolder)[3])(desktopFolder, null, null, path, null, &returnValue, null) < 0)
+		{
+			returnValue = null;
+		}
+		return returnValue;
+	}
+
+	/// <summary>
+	/// CSendToMenu::BindToObject(_ITEMIDLIST *, const _GUID &, void **)
+	/// </summary>
+	public static int BindToObject(CydeNix.CSendToMenu* menu, _ITEMIDLIST* itemId, _GUID* interfaceId, void** result)
+	{
+		IShellFolder* desktopFolder = *(IShellFolder**)menu;
+		// E_FAIL while there is no desktop folder
+		int returnValue = -2147467259;
+		if (desktopFolder != null)
+		{
+			returnValue = ((delegate* unmanaged[Stdcall]<IShellFolder*, _ITEMIDLIST*, void*, _GUID*, void**, int>)(*(void***)desktopFolder)[5])(desktopFolder, itemId, null, interfaceId, result);
+		}
+		return returnValue;
+	}
+
+	/// <summary>
 	/// CSendToMenu::`scalar deleting destructor'()
 	/// </summary>
 	public static void* DestroySendToMenu(CydeNix.CSendToMenu* menu, uint flags)
@@ -284,25 +414,91 @@ internal unsafe partial class Module
 	}
 
 	/// <summary>
+	/// CSendToMenu::~CSendToMenu()
+	/// </summary>
+	public static void DisposeSendToMenu(CydeNix.CSendToMenu* menu)
+	{
+		// Both slots, the desktop folder and the allocator, are null when their shell call failed.
+		for (int slot = 0; slot < 2; ++slot)
+		{
+			void* instance = ((void**)menu)[slot];
+			if (instance != null)
+			{
+				ReleaseObject(instance);
+			}
+		}
+	}
+
+	/// <summary>
+	/// CSendToMenu::Display(const unsigned short *, _ITEMIDLIST *): drops the file on the entry
+	/// </summary>
+	public static void DisplayFunction(CydeNix.CSendToMenu* menu, ushort* file, _ITEMIDLIST* itemId)
+	{
+		void* dataObject = null;
+		IDropTarget* dropTarget = null;
+		System.Guid dataObjectInterfaceId = DataObjectInterfaceId;
+		System.Guid dropTargetInterfaceId = DropTargetInterfaceId;
+
+		// A file that does not parse gives no data object, and nothing is sent.
+		if (GetItemInterface(menu, file, (_GUID*)&dataObjectInterfaceId, &dataObject) < 0)
+		{
+			return;
+		}
+
+		if (BindToObject(menu, itemId, (_GUID*)&dropTargetInterfaceId, (void**)&dropTarget) >= 0)
+		{
+			void** dropTable = *(void***)dropTarget;
+			// The drag offers DROPEFFECT_COPY (1) with MK_LBUTTON (1) at the POINTL (0, 0), passed by
+			// value as one 8-byte value; the target leaves in effect what it accepts.
+			uint effect = 1u;
+			((delegate* unmanaged[Stdcall]<IDropTarget*, void*, uint, long, uint*, int>)dropTable[3])(dropTarget, dataObject, 1u, 0L, &effect);
+			if (effect != 0u)
+			{
+				((delegate* unmanaged[Stdcall]<IDropTarget*, void*, uint, long, uint*, int>)dropTable[6])(dropTarget, dataObject, 1u, 0L, &effect);
+			}
+			else
+			{
+				((delegate* unmanaged[Stdcall]<IDropTarget*, int>)dropTable[5])(dropTarget);
+			}
+			ReleaseObject((void*)dropTarget);
+		}
+		ReleaseObject(dataObject);
+	}
+
+	/// <summary>
 	/// CSendToMailRecipient::CSendToMailRecipient(const unsigned short *)
 	/// </summary>
 	[System.Runtime.CompilerServices.SpecialName]
 	public static CydeNix.CSendToMailRecipient* InitializeMailRecipient(CydeNix.CSendToMailRecipient* recipient, string name)
 	{
-		// Same setup as the menu: allocator at offset 4, desktop folder at offset 0, each zeroed
-		// when the shell call fails.
-		if (GetShellMalloc((IMalloc**)((byte*)recipient + 4)) < 0)
+		// Same setup as the menu: allocator in the second pointer slot, desktop folder at offset 0,
+		// each zeroed when the shell call fails.
+		if (GetShellMalloc((IMalloc**)((byte*)recipient + sizeof(void*))) < 0)
 		{
-			*(int*)((byte*)recipient + 4) = 0;
+			*(void**)((byte*)recipient + sizeof(void*)) = null;
 		}
 
 		if (GetDesktopFolder((IShellFolder**)recipient) < 0)
 		{
-			*(int*)recipient = 0;
+			*(void**)recipient = null;
 		}
 
 		LoadCSendToMailRecipient(recipient, name);
 		return recipient;
+	}
+
+	/// <summary>
+	/// CSendToMailRecipient::Load(const unsigned short *)
+	/// </summary>
+	public static void LoadCSendToMailRecipient(CydeNix.CSendToMailRecipient* recipient, string name)
+	{
+		System.Guid dropTargetInterfaceId = DropTargetInterfaceId;
+		// The named entry's drop target fills the third slot, which stays null when the name does
+		// not parse.
+		fixed (char* path = name)
+		{
+			GetMailItemInterface(recipient, (ushort*)path, (_GUID*)&dropTargetInterfaceId, (void**)((byte*)recipient + sizeof(void*) * 2));
+		}
 	}
 
 	public static void ReadMailDisplayName(CydeNix.CSendToMailRecipient* recipient, _STRRET* strRet, _ITEMIDLIST* itemIdList)
@@ -346,6 +542,25 @@ internal unsafe partial class Module
 			FreeObject(recipient, (void*)itemID);
 			returnValue = saveResult;
 		}
+		return returnValue;
+	}
+
+	// The recipient's first two slots are laid out as the menu's, so it shares the menu's code.
+
+	public static void FreeObject(CydeNix.CSendToMailRecipient* recipient, void* memory)
+	{
+		FreeObject((CydeNix.CSendToMenu*)recipient, memory);
+	}
+
+	public static _ITEMIDLIST* ParseItemId(CydeNix.CSendToMailRecipient* recipient, ushort* path)
+	{
+		_ITEMIDLIST* returnValue = ParseItemId((CydeNix.CSendToMenu*)recipient, path);
+		return returnValue;
+	}
+
+	public static int BindToObject(CydeNix.CSendToMailRecipient* recipient, _ITEMIDLIST* itemId, _GUID* interfaceId, void** result)
+	{
+		int returnValue = BindToObject((CydeNix.CSendToMenu*)recipient, itemId, interfaceId, result);
 		return returnValue;
 	}
 
@@ -439,6 +654,29 @@ internal unsafe partial class Module
 		return returnValue;
 	}
 
+	public static void SetLength(CharString* str, uint newLength)
+	{
+		// The length at offset 20 is followed by a terminator in the buffer.
+		*(int*)((byte*)str + 20) = (int)newLength;
+		GetBufferPointer(str)[newLength] = 0;
+	}
+
+	public static void GrowBuffer(CharString* str, uint newLength, uint keepLength)
+	{
+		// The capacity rounds the request up to 16n - 1, and the heap block holds one more byte for
+		// the terminator; the kept characters move over before the old buffer is released.
+		uint capacity = newLength | 15u;
+		sbyte* buffer = AllocateBuffer((CharAllocator*)str, capacity + 1u);
+		if (0u < keepLength)
+		{
+			CopyBlock(buffer, GetBufferPointer(str), keepLength);
+		}
+		SetCapacity(str, true, 0u);
+		*(int*)((byte*)str + 4) = (int)buffer;
+		*(int*)((byte*)str + 24) = (int)capacity;
+		SetLength(str, keepLength);
+	}
+
 	[System.Runtime.CompilerServices.SpecialName]
 	public static CharStringValue* Assign(CharStringValue* target, CharAllocator* source)
 	{
@@ -507,6 +745,27 @@ internal unsafe partial class Module
 			returnValue = (sbyte*)((byte*)str + 4);
 		}
 		return returnValue;
+	}
+
+	public static void SetLength(DebugCharString* str, uint newLength)
+	{
+		*(int*)((byte*)str + 20) = (int)newLength;
+		GetBufferPointer(str)[newLength] = 0;
+	}
+
+	public static void GrowBuffer(DebugCharString* str, uint newLength, uint keepLength)
+	{
+		// As for CharString, but the block comes from the debug heap that ReleaseBuffer frees to.
+		uint capacity = newLength | 15u;
+		sbyte* buffer = (sbyte*)AllocateDebugHeap(capacity + 1u, null, null, 0);
+		if (0u < keepLength)
+		{
+			CopyBlock(buffer, GetBufferPointer(str), keepLength);
+		}
+		SetCapacity(str, true, 0u);
+		*(int*)((byte*)str + 4) = (int)buffer;
+		*(int*)((byte*)str + 24) = (int)capacity;
+		SetLength(str, keepLength);
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]

@@ -14,6 +14,27 @@ namespace CydeNix
 		protected MenuItem m_pReplacedItem;
 		protected EventHandler m_pReplacedClickEventHandler;
 
+		public SendToMenuItem()
+		{
+			m_iHorGap = 4;
+			m_pItems = new ArrayList();
+			// Icons are what the item loads, so owner drawing starts on.
+			m_bEnableBitmap = true;
+			// The native menu loads the Send To entries, calling back AddItem for each one.
+			m_pWrap = (CSendToMenu*)Module.AllocateHeapMemory((UInt32)sizeof(CSendToMenu));
+			Module.InitializeSendToMenu(m_pWrap, this);
+		}
+
+		protected override void Dispose(Boolean disposing)
+		{
+			if (m_pWrap != null)
+			{
+				Module.DestroySendToMenu(m_pWrap, 1u);
+				m_pWrap = null;
+			}
+			base.Dispose(disposing);
+		}
+
 		/// <summary>
 		/// Each target adds one info record and one child item at the same time, which keeps the
 		/// two lists aligned by index.

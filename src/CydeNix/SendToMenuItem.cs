@@ -101,7 +101,9 @@ namespace CydeNix
 
 				// The name is copied to COM task memory as UTF-16, and that block is freed right
 				// after the native call returns.
-				IntPtr ptr = Marshal.StringToCoTaskMemUni(sce.FileName);
+				// No name gives a null block, as the .NET Framework's StringToCoTaskMemUni does and
+				// Mono's does not.
+				IntPtr ptr = sce.FileName == null ? IntPtr.Zero : Marshal.StringToCoTaskMemUni(sce.FileName);
 				pszFile = (UInt16*)ptr.ToPointer();
 				Module.DisplayFunction(m_pWrap, pszFile, ti.Pidl);
 				Marshal.FreeCoTaskMem((IntPtr)pszFile);
