@@ -792,7 +792,7 @@ internal unsafe partial class Module
 		{
 			// Shifts the tail left over the erased span; for example length 10, offset 2, count 3
 			// moves 5 characters and leaves length 7.
-			CopyBlock(GetBufferPointer(str) + offset, GetBufferPointer(str) + offset + count, (uint)*(int*)((byte*)str + 20) - offset - count);
+			MoveBlock(GetBufferPointer(str) + offset, GetBufferPointer(str) + offset + count, (uint)*(int*)((byte*)str + 20) - offset - count);
 			uint newLength = (uint)*(int*)((byte*)str + 20) - count;
 			SetLength(str, newLength);
 		}
@@ -869,7 +869,7 @@ internal unsafe partial class Module
 
 		if (0u < count)
 		{
-			CopyBlock(GetBufferPointer(str) + offset, GetBufferPointer(str) + offset + count, (uint)*(int*)((byte*)str + 20) - offset - count);
+			MoveBlock(GetBufferPointer(str) + offset, GetBufferPointer(str) + offset + count, (uint)*(int*)((byte*)str + 20) - offset - count);
 			uint newLength = (uint)*(int*)((byte*)str + 20) - count;
 			SetLength(str, newLength);
 		}

@@ -80,6 +80,7 @@ namespace CydeNix
 				e.Bounds.Y + (e.Bounds.Height - szBase.Height) / 2 + 1,
 				e.Bounds.Width, e.Bounds.Height);
 			e.Graphics.DrawString(sName, e.Font, sbrForeColor, rctText);
+			sbrForeColor.Dispose();
 		}
 		protected void CustomClickItem(Object sender, EventArgs e)
 		{
