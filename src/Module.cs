@@ -1,13 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using CharTraits = std.a;
-using CharString = std.b;
-using CharAllocator = std.k;
-using DebugCharAllocator = std.l;
-using DebugCharString = std.m;
-using CharStringValue = std.s;
-using DebugCharStringValue = std.t;
+using std;
 
 internal unsafe partial class Module
 {

@@ -54,31 +54,31 @@ internal struct _s__ThrowInfo
 
 namespace std
 {
-	internal struct a
+	internal struct CharTraits
 	{
 	}
 
-	internal struct b
+	internal struct CharString
 	{
 	}
 
-	internal struct k
+	internal struct CharAllocator
 	{
 	}
 
-	internal struct l
+	internal struct DebugCharAllocator
 	{
 	}
 
-	internal struct m
+	internal struct DebugCharString
 	{
 	}
 
-	internal struct s
+	internal struct CharStringValue
 	{
 	}
 
-	internal struct t
+	internal struct DebugCharStringValue
 	{
 	}
 
