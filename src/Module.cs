@@ -424,9 +424,9 @@ internal unsafe partial class Module
 	}
 
 	/// <summary>
-	/// CSendToMenu::Display(const unsigned short *, _ITEMIDLIST *): drops the file on the entry
+	/// CSendToMenu::SendFile(const unsigned short *, _ITEMIDLIST *): drops the file on the entry
 	/// </summary>
-	public static void DisplayFunction(CydeNix.CSendToMenu* menu, ushort* file, _ITEMIDLIST* itemId)
+	public static void SendFile(CydeNix.CSendToMenu* menu, ushort* file, _ITEMIDLIST* itemId)
 	{
 		void* dataObject = null;
 		IDropTarget* dropTarget = null;

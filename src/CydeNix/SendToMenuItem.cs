@@ -106,7 +106,7 @@ namespace CydeNix
 				// Mono's does not.
 				IntPtr ptr = sce.FileName == null ? IntPtr.Zero : Marshal.StringToCoTaskMemUni(sce.FileName);
 				pszFile = (UInt16*)ptr.ToPointer();
-				Module.DisplayFunction(m_pWrap, pszFile, ti.Pidl);
+				Module.SendFile(m_pWrap, pszFile, ti.Pidl);
 				Marshal.FreeCoTaskMem((IntPtr)pszFile);
 			}
 		}
