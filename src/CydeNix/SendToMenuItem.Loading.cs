@@ -42,9 +42,8 @@ namespace CydeNix
 		internal void AddItem(String sText, Bitmap bmp, _ITEMIDLIST* pidl)
 		{
 			MenuItem mi;
-			SendToItemInfo ti = null;
+			SendToItemInfo ti;
 
-			mi = null;
 			ti = new SendToItemInfo { Icon = bmp, Pidl = pidl };
 			m_pItems.Add(ti);
 			mi = new MenuItem(sText);

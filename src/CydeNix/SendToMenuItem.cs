@@ -10,7 +10,7 @@ namespace CydeNix
 	{
 		protected void CustomMeasureItem(Object sender, MeasureItemEventArgs e)
 		{
-			SendToItemInfo ti = null;
+			SendToItemInfo ti;
 
 			// Measurement uses the menu system font, while drawing uses the event's font, so the
 			// two can differ.
@@ -34,15 +34,12 @@ namespace CydeNix
 			SolidBrush sbrForeColor;
 			Point ptOrigin;
 
-			ti = null;
-
 			e.DrawBackground();
 			if ((e.State & DrawItemState.Focus) != 0)
 			{
 				e.DrawFocusRectangle();
 			}
 
-			clr = default(Color);
 			if ((e.State & DrawItemState.Disabled) != 0)
 			{
 				clr = SystemColors.GrayText;
@@ -62,7 +59,6 @@ namespace CydeNix
 			// pidl.
 			ti = (SendToItemInfo)m_pItems[e.Index];
 
-			ptOrigin = default(Point);
 			// This centres the icon vertically; for a 24 pixel row and a 16 pixel icon it sits 5
 			// pixels down (4 plus 1).
 			ptOrigin = new Point(e.Bounds.X + m_iHorGap,
@@ -73,10 +69,9 @@ namespace CydeNix
 			SizeF szBaseS = e.Graphics.MeasureString(sName, SystemInformation.MenuFont);
 			Size szBase = szBaseS.ToSize();
 
-			RectangleF rctText = default(RectangleF);
 			// Text starts after the first gap, the icon and the second gap, the same span the
 			// measure step reserves.
-			rctText = new RectangleF(e.Bounds.X + ti.Icon.Width + m_iHorGap * 2,
+			RectangleF rctText = new RectangleF(e.Bounds.X + ti.Icon.Width + m_iHorGap * 2,
 				e.Bounds.Y + (e.Bounds.Height - szBase.Height) / 2 + 1,
 				e.Bounds.Width, e.Bounds.Height);
 			e.Graphics.DrawString(sName, e.Font, sbrForeColor, rctText);
@@ -84,12 +79,10 @@ namespace CydeNix
 		}
 		protected void CustomClickItem(Object sender, EventArgs e)
 		{
-			SendToClickEventArgs sce = null;
-			MenuItem mi = null;
-			UInt16* pszFile = null;
-			SendToItemInfo ti = null;
-
-			sce = null;
+			SendToClickEventArgs sce;
+			MenuItem mi;
+			UInt16* pszFile;
+			SendToItemInfo ti;
 
 			mi = sender as MenuItem;
 			if (mi != null)
@@ -115,8 +108,7 @@ namespace CydeNix
 		{
 			[return: MarshalAs(UnmanagedType.U1)]get
 			{
-				Boolean fAnswer = m_bEnableBitmap;
-				return fAnswer;
+				return m_bEnableBitmap;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]set
 			{
