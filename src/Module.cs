@@ -142,13 +142,13 @@ internal unsafe partial class Module
 
 	public static sbyte* MoveBlock(sbyte* destination, sbyte* source, uint count)
 	{
-		void* returnValue = MoveMemory((void*)destination, (void*)source, count);
+		void* returnValue = MoveMemory(destination, source, count);
 		return (sbyte*)returnValue;
 	}
 
 	public static sbyte* CopyBlock(sbyte* destination, sbyte* source, uint count)
 	{
-		void* returnValue = CopyMemory((void*)destination, (void*)source, count);
+		void* returnValue = CopyMemory(destination, source, count);
 		return (sbyte*)returnValue;
 	}
 
@@ -284,13 +284,13 @@ internal unsafe partial class Module
 					getDisplayNameOf(folder, childId, 0u, &strRet);
 					ReadDisplayName(menu, &strRet, childId);
 					item.AddItem(new string(name), bitmap, itemId);
-					FreeObject(menu, (void*)childId);
+					FreeObject(menu, childId);
 				}
-				ReleaseObject((void*)enumerator);
+				ReleaseObject(enumerator);
 			}
-			ReleaseObject((void*)folder);
+			ReleaseObject(folder);
 		}
-		FreeObject(menu, (void*)folderId);
+		FreeObject(menu, folderId);
 	}
 
 	public static void ReadDisplayName(CydeNix.CSendToMenu* menu, _STRRET* strRet, _ITEMIDLIST* itemIdList)
@@ -308,7 +308,7 @@ internal unsafe partial class Module
 				ConvertWideToMultiByte(0u, 0u, wideName, -1, (sbyte*)((byte*)strRet + 4), 260, null, null);
 				// The wide string was allocated by the shell, so it is freed through the shell
 				// allocator once converted.
-				FreeObject(menu, (void*)wideName);
+				FreeObject(menu, wideName);
 				break;
 			case 1:
 				// For the offset form the name lives inside the ID list itself, at the byte offset
@@ -342,7 +342,7 @@ internal unsafe partial class Module
 			int saveResult = BindToObject(menu, itemID, interfaceId, result);
 			// The parsed ID list is owned here and freed after binding whether or not the bind
 			// succeeded.
-			FreeObject(menu, (void*)itemID);
+			FreeObject(menu, itemID);
 			returnValue = saveResult;
 		}
 		return returnValue;
@@ -400,11 +400,11 @@ internal unsafe partial class Module
 		// torn down, as for an in-place object.
 		if ((flags & 1u) != 0u)
 		{
-			FreeHeapMemory((void*)menu);
+			FreeHeapMemory(menu);
 		}
 
 		CydeNix.CSendToMenu* returnValue = menu;
-		return (void*)returnValue;
+		return returnValue;
 	}
 
 	/// <summary>
@@ -454,7 +454,7 @@ internal unsafe partial class Module
 			{
 				((delegate* unmanaged[Stdcall]<IDropTarget*, int>)dropTable[5])(dropTarget);
 			}
-			ReleaseObject((void*)dropTarget);
+			ReleaseObject(dropTarget);
 		}
 		ReleaseObject(dataObject);
 	}
@@ -506,7 +506,7 @@ internal unsafe partial class Module
 			case 0:
 				wideName = (ushort*)*(int*)((byte*)strRet + 4);
 				ConvertWideToMultiByte(0u, 0u, wideName, -1, (sbyte*)((byte*)strRet + 4), 260, null, null);
-				FreeObject(recipient, (void*)wideName);
+				FreeObject(recipient, wideName);
 				break;
 			case 1:
 				CopyCharacters((sbyte*)((byte*)strRet + 4), (sbyte*)((byte*)itemIdList + *(int*)((byte*)strRet + 4)), 260);
@@ -533,7 +533,7 @@ internal unsafe partial class Module
 		else
 		{
 			int saveResult = BindToObject(recipient, itemID, interfaceId, result);
-			FreeObject(recipient, (void*)itemID);
+			FreeObject(recipient, itemID);
 			returnValue = saveResult;
 		}
 		return returnValue;
@@ -847,7 +847,7 @@ internal unsafe partial class Module
 
 	public static void ReleaseBuffer(CharAllocator* allocator, sbyte* buffer, uint count)
 	{
-		FreeHeapMemory((void*)buffer);
+		FreeHeapMemory(buffer);
 	}
 
 	public static DebugCharString* Erase(DebugCharString* str, uint offset, uint count)
@@ -928,7 +928,7 @@ internal unsafe partial class Module
 	public static void ReleaseBuffer(DebugCharAllocator* allocator, sbyte* buffer, uint count)
 	{
 		// The debug variant frees through the debug heap and skips null buffers.
-		FreeMemoryIfNotNull((void*)buffer);
+		FreeMemoryIfNotNull(buffer);
 	}
 
 	public static uint GetMaxLength(CharString* str)
