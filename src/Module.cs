@@ -72,7 +72,7 @@ internal unsafe partial class Module
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-	public static extern void ThrowLengthError(std._String_base* stringBase);
+	public static extern void ThrowOutOfRange(std._String_base* stringBase);
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -84,7 +84,7 @@ internal unsafe partial class Module
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-	public static extern void ThrowOutOfRange(std._String_base* stringBase);
+	public static extern void ThrowLengthError(std._String_base* stringBase);
 
 	[System.Security.SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
@@ -583,7 +583,7 @@ internal unsafe partial class Module
 		// allowed and copies nothing.
 		if (GetLength(source) < offset)
 		{
-			ThrowLengthError((std._String_base*)target);
+			ThrowOutOfRange((std._String_base*)target);
 		}
 
 		// The copy is clamped to what remains; for example length 10, offset 4, count 100 copies 6
@@ -688,7 +688,7 @@ internal unsafe partial class Module
 	{
 		if (GetLength(source) < offset)
 		{
-			ThrowLengthError((std._String_base*)target);
+			ThrowOutOfRange((std._String_base*)target);
 		}
 
 		uint copyCount = GetLength(source) - offset;
@@ -775,7 +775,7 @@ internal unsafe partial class Module
 		// after the offset.
 		if ((uint)*(int*)((byte*)str + 20) < offset)
 		{
-			ThrowLengthError((std._String_base*)str);
+			ThrowOutOfRange((std._String_base*)str);
 		}
 		if ((uint)(*(int*)((byte*)str + 20) - (int)offset) < count)
 		{
@@ -801,7 +801,7 @@ internal unsafe partial class Module
 		// A request above the maximum length throws before any buffer is touched.
 		if (GetMaxLength(str) < newLength)
 		{
-			ThrowOutOfRange((std._String_base*)str);
+			ThrowLengthError((std._String_base*)str);
 		}
 
 		if ((uint)*(int*)((byte*)str + 24) < newLength)
@@ -854,7 +854,7 @@ internal unsafe partial class Module
 	{
 		if ((uint)*(int*)((byte*)str + 20) < offset)
 		{
-			ThrowLengthError((std._String_base*)str);
+			ThrowOutOfRange((std._String_base*)str);
 		}
 		if ((uint)(*(int*)((byte*)str + 20) - (int)offset) < count)
 		{
@@ -883,7 +883,7 @@ internal unsafe partial class Module
 	{
 		if (GetMaxLength(str) < newLength)
 		{
-			ThrowOutOfRange((std._String_base*)str);
+			ThrowLengthError((std._String_base*)str);
 		}
 
 		if ((uint)*(int*)((byte*)str + 24) < newLength)
